@@ -515,7 +515,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             }
             
         }
-        private static readonly string VketAccountRedirect = "urn:ietf:wg:oauth:2.0:oob";
+        internal static readonly string VketAccountRedirect = "urn:ietf:wg:oauth:2.0:oob";
 
         private static string _lastLoginedState = "";
 
@@ -720,7 +720,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 if (!Directory.Exists(root))
                 {
                     EditorUtility.DisplayProgressBar("Build And Run", "Set up ...", progress);
-                    CopyOperation.CopyDirectory(PathManager.GetProjectFolderPath, root);
+                    ExportProcessSystem.CopyDirectory(PathManager.GetProjectFolderPath, root, true);
                     await Task.Delay(1000);
                 }
                 
@@ -818,7 +818,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             return previews.ToArray();
         }
         
-        private static void ShowLoginPage()
+        internal static void ShowLoginPage()
         {
             _lastLoginedState = Guid.NewGuid().ToString();
 
@@ -838,7 +838,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             Application.OpenURL(url);
         }
 
-        private static async Task<AccessTokenProvider.Result> GetRefreshTokenAsync(string oauthUri, string clientId, string redirectUri, string code)
+        internal static async Task<AccessTokenProvider.Result> GetRefreshTokenAsync(string oauthUri, string clientId, string redirectUri, string code)
         {
             AccessTokenProvider tokenProvider = new AccessTokenProvider(oauthUri, clientId, redirectUri);
 

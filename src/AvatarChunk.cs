@@ -4,7 +4,6 @@ using System.Linq;
 using ALVERIX.VketCloudSDK.Builder;
 using ALVERIX.VketCloudSDK.Builder.Components;
 using ALVERIX.VketCloudSDK.Builder.Model;
-using ALVERIX.VketCloudSDK.FileManagement;
 
 
 

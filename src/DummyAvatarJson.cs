@@ -1,6 +1,5 @@
 using ALVERIX.VketCloudSDK.Builder.Components;
 using Newtonsoft.Json;
-using ALVERIX.VketCloudSDK.FileManagement;
 using ALVERIX.VketCloudSDK.Builder;
 
 namespace ALVERIX.VketCloudSDK.Pipeline

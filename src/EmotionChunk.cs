@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ALVERIX.VketCloudSDK.Builder;
 using ALVERIX.VketCloudSDK.Builder.Components;
-using ALVERIX.VketCloudSDK.FileManagement;
 
 
 namespace ALVERIX.VketCloudSDK.Pipeline

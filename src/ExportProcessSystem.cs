@@ -2,7 +2,6 @@ using ALVERIX.VketCloudSDK.Builder.Model;
 using UnityEngine;
 using ALVERIX.VketCloudSDK.Core;
 using ALVERIX.VketCloudSDK.Builder.Components;
-using ALVERIX.VketCloudSDK.FileManagement;
 using UnityEditor;
 using HEOExporter.Common;
 using HEOExporter.HEO;
@@ -71,6 +70,79 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             "_UvAnimMaskTexture", // UV Animation masks
             "_NoiseTex"
         };
+
+        /// <summary>
+        /// Exports the scene's assets into the release or upload folder: the textures of the scene's
+        /// renderers are resized, each field's model is written to data/, and off the free plan the
+        /// models go through the conversion service. The original textures are always put back.
+        /// </summary>
+        public static async Task Execute(bool isUpload, bool isFreePlan)
+        {
+            if (_isRunning)
+            {
+                return;
+            }
+            _isRunning = true;
+            isExportProcessSucceed = false;
+            try
+            {
+                Renderer[] renderers = UnityEngine.Object.FindObjectsOfType<Renderer>();
+                int totalTextures = renderers.SelectMany(r => r.sharedMaterials).Where(m => m != null).Distinct()
+                    .Sum(m => textureProperties.Count(p => m.HasProperty(p) && m.GetTexture(p) != null));
+                int processedTextures = 0;
+                foreach (Renderer renderer in renderers)
+                {
+                    ProcessRenderer(renderer, ref processedTextures, totalTextures);
+                }
+
+                string root = isUpload ? PathManager.GetUploadFolderPath : PathManager.GetReleaseFolderPath;
+                var heoPaths = new List<string>();
+                foreach (HEOField field in UnityEngine.Object.FindObjectsOfType<HEOField>().Where(f => !f.CompareTag("EditorOnly")))
+                {
+                    string heoPath = Path.Combine(root, "data", field.field.filename);
+                    HEOWriter.Write(field.gameObject, heoPath, textureProperties);
+                    heoPaths.Add(heoPath);
+                }
+
+                if (!isFreePlan)
+                {
+                    foreach (string heoPath in heoPaths)
+                    {
+                        await ConvertFile(new FileConversion(SERVERURL), FileType.HEO, heoPath);
+                    }
+                }
+                isExportProcessSucceed = true;
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(e);
+            }
+            finally
+            {
+                foreach (var material in originalTextures)
+                {
+                    foreach (var texture in material.Value)
+                    {
+                        material.Key.SetTexture(texture.Key, texture.Value);
+                    }
+                }
+                foreach (string tempPath in tempPaths.Where(Directory.Exists))
+                {
+                    Directory.Delete(tempPath, true);
+                }
+                string tempRoot = Application.dataPath + "/VketCloudSDKTemp";
+                if (Directory.Exists(tempRoot))
+                {
+                    Directory.Delete(tempRoot, true);
+                }
+                originalTextures.Clear();
+                resizedPaths.Clear();
+                tempPaths.Clear();
+                processedMaterialGUIDs.Clear();
+                EditorUtility.ClearProgressBar();
+                _isRunning = false;
+            }
+        }
 
         private static void ProcessRenderer(Renderer renderer, ref int processedTextures, int totalTextures)
         {

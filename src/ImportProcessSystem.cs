@@ -8,10 +8,8 @@ using UnityEditor;
 using Newtonsoft.Json;
 
 using ALVERIX.VketCloudSDK.Core;
-using ALVERIX.VketCloudSDK.Exporter;
 using ALVERIX.VketCloudSDK.Builder;
 using ALVERIX.VketCloudSDK.Builder.Components;
-using ALVERIX.VketCloudSDK.FileManagement;
 using ALVERIX.VketCloudSDK.Pipeline;
 
 namespace ALVERIX.VketCloudSDK.Pipeline
@@ -96,9 +94,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             assetsPath = assetsPath.Replace("\\", "/");
             path = path.Replace("\\", "/");
 
-            // This is a plain prefix test, so a folder such as "AssetsExtra" beside Assets also
-            // passes.
-            return path.StartsWith(assetsPath);
+            // Assets itself or a folder below it; a folder such as "AssetsExtra" beside it does not
+            // pass.
+            return path == assetsPath || path.StartsWith(assetsPath + "/");
         }
 
         public string DestFolder;
@@ -142,7 +140,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         /// </summary>
         public void Execute()
         {
-            var jsonPath = Path.Combine(ReleaseFolder, "data/scene/"+this.TargetJsonName);
+            var jsonPath = Path.Combine(ReleaseFolder, "data/scene", this.TargetJsonName);
             
             if (!File.Exists(jsonPath))
             {

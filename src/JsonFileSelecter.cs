@@ -43,11 +43,11 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
         public static void Init(string[] files, Action<string> onSelect)
         {
-            // GetWindow reuses an open selector, so each Init call adds one more handler. A window
-            // opened twice fires both callbacks on the next pick.
+            // GetWindow reuses an open selector, so the handler replaces any earlier one: a pick
+            // runs only the latest callback.
             JsonFileSelecter window = EditorWindow.GetWindow<JsonFileSelecter>();
             window.SetFiles(files);
-            window.OnSelect += onSelect;
+            window.OnSelect = onSelect;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ALVERIX.VketCloudSDK.Builder;
-using ALVERIX.VketCloudSDK.FileManagement;
 
 
 namespace ALVERIX.VketCloudSDK.Pipeline

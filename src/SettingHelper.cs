@@ -5,8 +5,7 @@ using System.IO;
 using System.Collections.Generic;
 using ALVERIX.VketCloudSDK.Builder.Model;
 using ALVERIX.VketCloudSDK.Builder.Components;
-using ALVERIX.VketCloudSDK.FileManagement;
-using Unity.Plastic.Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using System.Linq;
 using System.Reflection;
 using UnityEditor;
@@ -123,7 +122,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline {
                 switch (j.objecttype) {
                     // Only heo and hep objects carry a file; other types keep no asset reference.
                     case ObjectType.heo: case ObjectType.hep:
-                        string filename = (string)o["filename"];
+                        string filename = o.ContainsKey("filename") ? (string)o["filename"] : null;
                         // A missing or empty filename leaves heoOrHep unset instead of asking the
                         // file manager for a blank path.
                         if (string.IsNullOrEmpty(filename)) break;

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using Unity.Plastic.Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 
 using ALVERIX.VketCloudSDK.Builder.Components;
 using ALVERIX.VketCloudSDK.Builder;

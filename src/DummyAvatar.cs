@@ -1,0 +1,14 @@
+using UnityEngine;
+
+namespace ALVERIX.VketCloudSDK.Builder.Model
+{
+    public class DummyAvatar
+    {
+        public TextAsset file;
+
+        public DummyAvatar(TextAsset file)
+        {
+            this.file = file;
+        }
+    }
+}

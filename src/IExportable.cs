@@ -1,0 +1,7 @@
+namespace ALVERIX.VketCloudSDK.Builder.Components
+{
+    public interface IExportable
+    {
+        void SetFilePath(bool isUpload);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ALVERIX.VketCloudSDK.Builder.Components
+{
+    public interface IItem
+    {
+        int Priority { get; }
+
+        void SetLatestInfo(bool isUpload);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ALVERIX.VketCloudSDK.Builder.Components
+{
+    public interface IJsonable
+    {
+        void SetLatestJsonableValue(bool isUpload);
+    }
+}

@@ -1,0 +1,9 @@
+namespace ALVERIX.VketCloudSDK.Components
+{
+    public interface IPreview
+    {
+        void OnBuildingHidePreviewObject();
+
+        void OnBuildShowPreviewObject();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ALVERIX.VketCloudSDK.Builder.Model
+{
+    public enum ObjectType
+    {
+        heo,
+        hep,
+    }
+}
