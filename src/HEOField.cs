@@ -12,7 +12,7 @@ namespace ALVERIX.VketCloudSDK.Builder.Components
         public int Priority { get; set; }
 
         [JsonableProperty]
-        public Field Item => field;
+        public Field Item => this.field;
 
         public void SetFilePath(bool isUpload)
         {

@@ -12,7 +12,7 @@ namespace WorldSdk.Tests
     /// <summary>A fresh project folder (the current directory, as in the editor) with an empty scene.</summary>
     public sealed class TestProject : IDisposable
     {
-        private static readonly string _startFolder = Directory.GetCurrentDirectory();
+        private static readonly string _startFolder = AppContext.BaseDirectory;
 
         public string Root { get; } = Path.Combine(Path.GetTempPath(), "worldsdk-" + Guid.NewGuid().ToString("N"));
 

@@ -138,9 +138,9 @@ namespace UnityEditor
         public static AssetImporter GetAtPath(string path)
         {
             var key = AssetDatabase.Key(path);
-            if (!_importers.TryGetValue(key, out var importer) && AssetDatabase.IsImage(key) && File.Exists(key))
+            if (!_importers.TryGetValue(Path.GetFullPath(key), out var importer) && AssetDatabase.IsImage(key) && File.Exists(key))
             {
-                importer = _importers[key] = new TextureImporter { assetPath = key };
+                importer = _importers[Path.GetFullPath(key)] = new TextureImporter { assetPath = key };
             }
             return importer;
         }
@@ -183,7 +183,7 @@ namespace UnityEditor
                 return null;
             }
             var key = Key(assetPath);
-            if (!_loaded.TryGetValue(key, out var asset))
+            if (!_loaded.TryGetValue(Path.GetFullPath(key), out var asset))
             {
                 if (!File.Exists(key))
                 {
@@ -199,7 +199,7 @@ namespace UnityEditor
                 {
                     asset = new TextAsset { name = Path.GetFileNameWithoutExtension(key), path = key };
                 }
-                _loaded[key] = asset;
+                _loaded[Path.GetFullPath(key)] = asset;
                 _paths[asset] = key;
             }
             return asset as T;
@@ -215,12 +215,12 @@ namespace UnityEditor
             var key = Key(path);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(key)));
             File.WriteAllText(key, $"--- {asset.GetType().Name}\nname: {asset.name}\n");
-            _loaded[key] = asset;
+            _loaded[Path.GetFullPath(key)] = asset;
             _paths[asset] = key;
-            _created.Add(key);
+            _created.Add(Path.GetFullPath(key));
         }
 
-        public static void ImportAsset(string path, ImportAssetOptions options = ImportAssetOptions.Default) => _loaded.Remove(Key(path));
+        public static void ImportAsset(string path, ImportAssetOptions options = ImportAssetOptions.Default) => _loaded.Remove(Path.GetFullPath(path));
 
         public static void Refresh()
         {
