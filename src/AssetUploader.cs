@@ -83,7 +83,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 OperationException = exception;
                 IsCompleted = true;
                 IsFailed = true;
-                Completed?.Invoke(null);
+                Completed?.Invoke(this);
             }
         }
 

@@ -46,7 +46,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             var taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
             // The request is built from the server string with a suffix appended directly, so the
             // server string must already end where that suffix belongs.
-            var request = UnityWebRequest.Get(_oauthServer + ".jdon");
+            var request = UnityWebRequest.Get(_oauthServer + ".json");
             request.SetRequestHeader("Authorization", "Bearer " + Token);
             request.SetRequestHeader("Content-Type", "application/json");
             // The completed callback resolves the awaited task; the code after the await runs only
@@ -192,9 +192,8 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         {
             try
             {
-                // Unlike the other calls, this URL does not use the server passed to the
-                // constructor.
-                string url = "https://license-api.example/v1/admin/licenses/" + licenseLabel + "/worlds/" + worldId.ToString();
+                // Built on the server passed to the constructor, as CreateWorldAsync is.
+                string url = _oauthServer + "/v1/admin/licenses/" + licenseLabel + "/worlds/" + worldId.ToString();
 
                 // UnityWebRequest.Delete creates no download handler, so the error message does
                 // not read a response body.
