@@ -423,7 +423,14 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => _scene;
 
-        /// <summary>Opens a new, empty scene.</summary>
-        public static Scene CreateScene(string name) => _scene = new Scene();
+        /// <summary>Opens a new, empty scene; the objects of the scene that was open are destroyed.</summary>
+        public static Scene CreateScene(string name)
+        {
+            foreach (var root in _scene.GetRootGameObjects())
+            {
+                Object.DestroyImmediate(root);
+            }
+            return _scene = new Scene();
+        }
     }
 }
