@@ -126,10 +126,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                         material.Key.SetTexture(texture.Key, texture.Value);
                     }
                 }
-                foreach (string tempPath in tempPaths.Where(Directory.Exists))
-                {
-                    Directory.Delete(tempPath, true);
-                }
+                // Every temporary folder in tempPaths lies below this one.
                 string tempRoot = Application.dataPath + "/VketCloudSDKTemp";
                 if (Directory.Exists(tempRoot))
                 {

@@ -23,10 +23,9 @@ namespace ALVERIX.VketCloudSDK.Builder.Components
             previews.Add((root, parent, path));
         }
 
-        private static GameObject CreateNode(HEONode node, Transform parent)
+        private GameObject CreateNode(HEONode node, Transform parent)
         {
-            var nodeObject = new GameObject(node.name);
-            nodeObject.transform.SetParent(parent);
+            var nodeObject = CreateParentObject(parent, node.name);
             nodeObject.transform.SetPositionAndRotation(new Vector3(node.position[0], node.position[1], node.position[2]),
                 new Quaternion(node.rotation[0], node.rotation[1], node.rotation[2], node.rotation[3]));
             nodeObject.transform.localScale = new Vector3(node.scale[0], node.scale[1], node.scale[2]);
