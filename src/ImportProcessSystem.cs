@@ -326,7 +326,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     // left empty in that case.
                     HEOPreview preview = new HEOPreview();
                     var parentObject = preview.CreateParentObject(worldObject.transform, name);
-                    var filename = (string)item["filename"];
+                    var filename = item.ContainsKey("filename") ? (string)item["filename"] : null;
                     if(string.IsNullOrEmpty(filename))
                     {
                         continue;

@@ -47,7 +47,7 @@ namespace WorldSdk.Tests
             var despawn = Object.FindObjectOfType<DespawnHeightSetting>();
             Assert.Equal(collider.position, despawn.transform.position);
             Assert.Equal(new Vector3(30, 40), despawn.areaSize);
-            Assert.NotNull(GameObject.Find("Sign"));
+            Assert.Equal(0, GameObject.Find("Sign").transform.childCount);
             Assert.Null(GameObject.Find("Music"));
         }
 
