@@ -1,7 +1,8 @@
 // Stand-in for the sign-in service, the world service and the asset-upload service that the editor
 // scripts call: one small ASP.NET Core program bound to 127.0.0.1 (port from --urls), its state in
 // memory. It gives codes and tokens, keeps worlds and takes uploads; it is not the real services.
-//   --world NAME   makes a world at start      --store DIR   where uploaded zips are kept
+//   --world NAME   makes a world at start, on the licence --license LABEL (default "free"), whose plan
+//                  is labelled the same      --store DIR   where uploaded zips are kept
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,7 +35,7 @@ namespace WorldServices
             var state = new State(app.Configuration["store"] ?? Path.Combine(Path.GetTempPath(), "world-services-store"));
             if (app.Configuration["world"] is string world)
             {
-                state.AddWorld("free", world, "", null, new List<(int, byte[])>());
+                state.AddWorld(app.Configuration["license"] ?? "free", world, "", null, new List<(int, byte[])>());
             }
 
             app.MapGet("/oauth/authorize", (HttpRequest request) =>
@@ -197,7 +198,7 @@ namespace WorldServices
                     w.id, license_id = 1, w.world_id, w.name, w.description, w.published, w.nsfw, uploaded = assets.Any(a => a.world_id == w.world_id && a.upload_status == "uploaded"),
                     thumbnail = new { url = w.thumbnail == null ? "" : files + "thumbnail" },
                     images = w.images.Select(i => new { id = i.index, world_id = w.id, image = new { url = files + "image" + i.index } }),
-                    license = new { id = 1, w.label, name = w.label, license_plan = new { id = 1, label = "free", name = "Free" } },
+                    license = new { id = 1, w.label, name = w.label, license_plan = new { id = 1, w.label, name = w.label } },
                 };
             }
         }
