@@ -179,7 +179,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 TaskCompletionSource<AsyncOperation> taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
 
-                UnityWebRequest request = UnityWebRequest.Post(_oauthServer + "/oauth/token", form);
+                using UnityWebRequest request = UnityWebRequest.Post(_oauthServer + "/oauth/token", form);
                 request.SetRequestHeader("Content-Type", "application/x-www-form-urlencoded");
                 request.SendWebRequest().completed += x => taskCompletionSource.SetResult(x);
 
@@ -298,7 +298,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             {
                 TaskCompletionSource<AsyncOperation> taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
 
-                UnityWebRequest request = UnityWebRequest.Get(_oauthServer + "/api/v1/me.json");
+                using UnityWebRequest request = UnityWebRequest.Get(_oauthServer + "/api/v1/me.json");
                 request.SetRequestHeader("Authorization", "Bearer " + _accessToken);
                 request.SetRequestHeader("Content-Type", "application/json");
                 request.SendWebRequest().completed += x => taskCompletionSource.SetResult(x);
@@ -435,7 +435,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 TaskCompletionSource<AsyncOperation> taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
 
-                UnityWebRequest request = UnityWebRequest.Post(_oauthServer + "/assets", form);
+                using UnityWebRequest request = UnityWebRequest.Post(_oauthServer + "/assets", form);
                 request.SetRequestHeader("Authorization", "Bearer " + _idToken);
                 request.SetRequestHeader("Content-Type", "application/x-www-form-urlencoded");
                 request.SendWebRequest().completed += x => taskCompletionSource.SetResult(x);
@@ -473,7 +473,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 TaskCompletionSource<AsyncOperation> taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
 
-                UnityWebRequest request = UnityWebRequest.Put(presignedUrl, zipBytes);
+                using UnityWebRequest request = UnityWebRequest.Put(presignedUrl, zipBytes);
                 request.SetRequestHeader("Content-Type", "application/zip");
                 request.SendWebRequest().completed += x => taskCompletionSource.SetResult(x);
 
@@ -492,7 +492,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             {
                 TaskCompletionSource<AsyncOperation> taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
 
-                UnityWebRequest request = UnityWebRequest.Get($"{_oauthServer}/assets/{assetId}");
+                using UnityWebRequest request = UnityWebRequest.Get($"{_oauthServer}/assets/{assetId}");
                 request.SetRequestHeader("Authorization", "Bearer " + _idToken);
                 request.SetRequestHeader("Content-Type", "application/json");
                 request.SendWebRequest().completed += x => taskCompletionSource.SetResult(x);
@@ -613,7 +613,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             return resultAccessToken.IdToken;
         }
         
-        public static void WorldUploadCheck(Worlds.World target, bool isFreePlan)
+        public static async void WorldUploadCheck(Worlds.World target, bool isFreePlan)
         {
             VketCloudSetting setting = GameObject.FindObjectOfType<VketCloudSetting>();
             if(setting == null)
@@ -633,7 +633,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             {
                 try
                 {
-                    Upload(target._world_id, isFreePlan);
+                    await Upload(target._world_id, isFreePlan);
                 }
                 catch (Exception e)
                 {
@@ -644,7 +644,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             }
         }
         
-        public static async void Upload(string worldname, bool isFreePlan)
+        public static async Task Upload(string worldname, bool isFreePlan)
         {
             string root = PathManager.GetUploadFolderPath;
             Debug.Log("Compose");
@@ -660,19 +660,26 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 string tempZipPath = Path.Combine(Path.GetTempPath(), zipFileName);
                 
                 ArchiveResultToZip.ArchiveResult(tempZipPath);
-                var code = EditorPrefs.GetString("VketCloudSDKUserToken");
-                if (string.IsNullOrEmpty(code))
+                // The zip is deleted however the upload ends.
+                try
                 {
-                    LoginManager.ShowLoginBrowser();
-                    return;
+                    var code = EditorPrefs.GetString("VketCloudSDKUserToken");
+                    if (string.IsNullOrEmpty(code))
+                    {
+                        LoginManager.ShowLoginBrowser();
+                        return;
+                    }
+
+                    IDToken = await GetRefreshToken(code);
+
+                    ZipUploader.Result resultUpload = await AssetUploader.UploadZipPackageAsync(AssetUploader.VketCloudUploaderUrl, IDToken, tempZipPath, worldname);
+
+                    if (resultUpload == null) throw new Exception(TranslationDatabase.GetTranslation("WorldUploadException_Message"));
                 }
-                
-                IDToken = await GetRefreshToken(code);
-                
-                ZipUploader.Result resultUpload = await AssetUploader.UploadZipPackageAsync(AssetUploader.VketCloudUploaderUrl, IDToken, tempZipPath, worldname);
-                
-                if (resultUpload == null) throw new Exception(TranslationDatabase.GetTranslation("WorldUploadException_Message"));
-                if (File.Exists(tempZipPath)) File.Delete(tempZipPath);
+                finally
+                {
+                    if (File.Exists(tempZipPath)) File.Delete(tempZipPath);
+                }
 
                 EditorUtility.DisplayDialog("VketCloudSDK", TranslationDatabase.GetTranslation("WorldUpload_UploadConfirmation_UploadCompleted"), TranslationDatabase.GetTranslation("WorldUpload_UploadConfirmation_Close"));
             }

@@ -322,7 +322,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     buildProcessBeginUpdate.OnBuildProcessEnd();
                 }
 
-                progress = 0.5f;
+                progress = 0.95f;
                 EditorUtility.DisplayProgressBar("VketCloudSDK", TranslationDatabase.GetTranslation("BuildAndRun_Setup_SceneFile"), progress);
                 
                 // Reached only if no earlier stage threw.

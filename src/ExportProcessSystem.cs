@@ -204,6 +204,8 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             }
             else
             {
+                // The flag takes effect only once the texture is reimported.
+                textureImporter.SaveAndReimport();
                 newTexture = new Texture2D(texture.width, texture.height, (textureImporter.DoesSourceTextureHaveAlpha() ? TextureFormat.ARGB32 : TextureFormat.RGB24), false);
             }
 
@@ -269,20 +271,28 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
             textureImporter.isReadable = initialIsReadable;
 
+            // The bytes are PNG, so the copy takes the .png extension whatever the source's was.
+            exportPath = Path.ChangeExtension(exportPath, ".png");
             var bytes = newTexture.EncodeToPNG();
             File.WriteAllBytes(exportPath, bytes);
 
             if (isNormalMap)
             {
                 textureImporter.textureType = TextureImporterType.NormalMap;
+                textureImporter.SaveAndReimport();
                 // AssetDatabase expects project-relative paths starting with "Assets", so the
                 // absolute data path prefix is swapped out before import and load.
                 var tempTexturePath = exportPath.Replace(Application.dataPath, "Assets");
                 AssetDatabase.ImportAsset(tempTexturePath, ImportAssetOptions.ForceUpdate);
+                // The resized copy is a normal map too.
+                var tempImporter = (TextureImporter)AssetImporter.GetAtPath(tempTexturePath);
+                tempImporter.textureType = TextureImporterType.NormalMap;
+                tempImporter.SaveAndReimport();
                 return AssetDatabase.LoadAssetAtPath<Texture2D>(tempTexturePath);
             }
             else
             {
+                textureImporter.SaveAndReimport();
                 var tempTexturePath = exportPath.Replace(Application.dataPath, "Assets");
                 AssetDatabase.ImportAsset(tempTexturePath, ImportAssetOptions.ForceUpdate);
                 var importedTexture = AssetDatabase.LoadAssetAtPath<Texture2D>(tempTexturePath);
@@ -304,6 +314,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
             int width = tempTexture.width;
             int height = tempTexture.height;
+            UnityEngine.Object.DestroyImmediate(tempTexture);
 
             return (width, height);
         }
@@ -316,6 +327,8 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 if (originalTexture != null)
                 {
                     var texturePath = AssetDatabase.GetAssetPath(originalTexture);
+                    // A built-in or in-memory texture has no file on disk to resize.
+                    if (!File.Exists(texturePath)) return;
                     var fullPath = Path.GetFullPath(AssetDatabase.GetAssetPath(originalTexture));
                     // Dimensions come from decoding the source file on disk rather than from the
                     // imported texture, whose width and height may already be capped by the
@@ -323,6 +336,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     var (originalTextureWidth, originalTextureHeight) = GetImageDimensions(fullPath);
 
                     TextureImporter tMpoter = AssetImporter.GetAtPath(texturePath) as TextureImporter;
+                    if (tMpoter == null) return;
 
                     // MaxSizeとtextureのサイズが異なる場合は解像度が向上している可能性を兼ねてリサイズ処理を行う
                     bool isPositiveResize = tMpoter.maxTextureSize != originalTextureWidth || tMpoter.maxTextureSize != originalTextureHeight;
@@ -467,7 +481,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     // project folders map to one tag.
                     string filename = AssetDatabase.GetAssetPath(javascript).Split('/').Last();
 
-                    if (!existingScripts.Contains(filename))
+                    if (existingScripts.Add(filename))
                     {
                         scriptTagsBuilder.AppendLine("	<script type=\"text/javascript\" src=\"data/CustomJavaScript/" + filename + "\"></script>");
                     }

@@ -36,9 +36,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     name = property.Name.ToLower();
                 }
 
-                // A missing "camera" or "avatar" section makes the "as" cast give null, and
-                // indexing a null json throws here.
-                if (json[name]==null)
+                // A missing "camera" or "avatar" section makes the "as" cast give null, which
+                // reads as a section with every key missing.
+                if (json?[name]==null)
                 {
                     continue;
                 }

@@ -46,7 +46,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             var taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
             // The request is built from the server string with a suffix appended directly, so the
             // server string must already end where that suffix belongs.
-            var request = UnityWebRequest.Get(_oauthServer + ".json");
+            using var request = UnityWebRequest.Get(_oauthServer + ".json");
             request.SetRequestHeader("Authorization", "Bearer " + Token);
             request.SetRequestHeader("Content-Type", "application/json");
             // The completed callback resolves the awaited task; the code after the await runs only
@@ -144,7 +144,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 // UnityWebRequest.Post with a WWWForm sets the multipart content type itself, so
                 // only the Authorization header is added here.
-                UnityWebRequest request = UnityWebRequest.Post(url, form);
+                using UnityWebRequest request = UnityWebRequest.Post(url, form);
                 request.SetRequestHeader("Authorization", "Bearer " + token);
 
                 UnityWebRequestAsyncOperation asyncOperation = request.SendWebRequest();
@@ -197,7 +197,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 // UnityWebRequest.Delete creates no download handler, so the error message does
                 // not read a response body.
-                UnityWebRequest request = UnityWebRequest.Delete(url);
+                using UnityWebRequest request = UnityWebRequest.Delete(url);
                 request.SetRequestHeader("Authorization", "Bearer " + token);
 
                 UnityWebRequestAsyncOperation asyncOperation = request.SendWebRequest();

@@ -102,6 +102,34 @@ namespace WorldSdk.Tests
             Assert.Equal(new[] { expectedWidth, expectedHeight }, new[] { (int)texture["width"], (int)texture["height"] });
         }
 
+        [Fact]
+        public async Task JpgNormalMapsAndTexturesWithoutAFileAreExportedAndPutBackAsTheyWere()
+        {
+            using var project = new TestProject(withRelease: false);
+            var (_, material, texture) = LayOutScene();
+            using (var jpg = File.Create("Assets/Textures/rock.jpg"))
+            {
+                new StbImageWriteSharp.ImageWriter().WriteJpg(new byte[300 * 200 * 3], 300, 200, StbImageWriteSharp.ColorComponents.RedGreenBlue, jpg, 90);
+            }
+            ((TextureImporter)AssetImporter.GetAtPath("Assets/Textures/rock.jpg")).textureType = TextureImporterType.NormalMap;
+            var rock = AssetDatabase.LoadAssetAtPath<Texture2D>("Assets/Textures/rock.jpg");
+            var inMemory = new Texture2D(8, 8);
+            material.SetTexture("_BumpMap", rock);
+            material.SetTexture("_EmissionMap", inMemory);
+            UnityEngine.Object.FindObjectOfType<HEOField>().SetFilePath(false);
+
+            await ExportProcessSystem.Execute(false, true);
+
+            Assert.True(ExportProcessSystem.isExportProcessSucceed);
+            var textures = JObject.Parse(File.ReadAllText(project.At("Release/data/Field/Stage.heo")))["textures"];
+            Assert.EndsWith("/rock_resized.png", (string)textures[1]["path"]);
+            Assert.Equal(TextureImporterType.NormalMap, ((TextureImporter)AssetImporter.GetAtPath((string)textures[1]["path"])).textureType);
+            Assert.Equal(8, (int)textures[2]["width"]);
+            Assert.Same(rock, material.GetTexture("_BumpMap"));
+            Assert.False(texture.isReadable);
+            Assert.False(rock.isReadable);
+        }
+
         [Theory]
         [InlineData(false, true)]
         [InlineData(true, false)]

@@ -163,6 +163,11 @@ namespace WorldSdk.Tests
             Assert.Equal("near", setting.WorldCameraSetting.cameraSetting.defaulttpsadjusttype);
             Assert.Equal(0f, setting.WorldCameraSetting.cameraSetting.photoradius);
             Assert.True(setting.AvatarFieldSetting.avatariconshow);
+
+            SettingReader.SetVketCloudSetting(ref setting, JObject.Parse("{ \"camera\": { \"tpsmaxdistance\": 4 } }"));
+
+            Assert.Equal(4f, setting.WorldCameraSetting.cameraSetting.tpsmaxdistance);
+            Assert.True(setting.AvatarFieldSetting.avatariconshow);
         }
     }
 }

@@ -115,9 +115,23 @@ namespace WorldSdk.Tests
             LayOutScene();
             new GameObject("Broken").AddComponent<FailingStage>();
 
-            Assert.True(EditorHost.Run(() => AssetUploader.Upload("world0001", true)));
+            Assert.True(EditorHost.Run(async () => await AssetUploader.Upload("world0001", true)));
 
             Assert.Equal("VketCloudSDK: The build failed, so nothing was uploaded.", EditorHost.Dialogs.Last());
+            Assert.False(Directory.Exists(services.Store));
+        }
+
+        [Fact]
+        public void AFailedSignInDuringTheUploadShowsTheFailureDialog()
+        {
+            using var project = new TestProject();
+            using var services = new Services("--world", "Plaza");
+            EditorPrefs.SetString("VketCloudSDKUserToken", "expired");
+            LayOutScene();
+
+            Assert.True(EditorHost.Run(() => AssetUploader.WorldUploadCheck(JsonConvert.DeserializeObject<Worlds.World>("{ \"world_id\": \"world0001\", \"name\": \"Plaza\" }"), true)));
+
+            Assert.Equal("VketCloudSDK: The export failed, so nothing was uploaded.", EditorHost.Dialogs.Last());
             Assert.False(Directory.Exists(services.Store));
         }
 

@@ -134,6 +134,8 @@ namespace UnityEditor
 
         public string assetPath { get; private set; }
 
+        public void SaveAndReimport() => AssetDatabase.ImportAsset(assetPath);
+
         /// <summary>A TextureImporter kept per image path; null for other files.</summary>
         public static AssetImporter GetAtPath(string path)
         {
@@ -193,6 +195,7 @@ namespace UnityEditor
                 {
                     var texture = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(key) };
                     texture.LoadImage(File.ReadAllBytes(key));
+                    texture.isReadable = ((TextureImporter)AssetImporter.GetAtPath(key)).isReadable;
                     asset = texture;
                 }
                 else
@@ -220,7 +223,20 @@ namespace UnityEditor
             _created.Add(Path.GetFullPath(key));
         }
 
-        public static void ImportAsset(string path, ImportAssetOptions options = ImportAssetOptions.Default) => _loaded.Remove(Path.GetFullPath(path));
+        /// <summary>
+        /// A loaded texture is reimported in place, as the editor keeps the object: its pixels and its
+        /// Read/Write flag come from the file and its importer again. Other assets load anew.
+        /// </summary>
+        public static void ImportAsset(string path, ImportAssetOptions options = ImportAssetOptions.Default)
+        {
+            if (_loaded.TryGetValue(Path.GetFullPath(path), out var asset) && asset is Texture2D texture && File.Exists(path))
+            {
+                texture.LoadImage(File.ReadAllBytes(path));
+                texture.isReadable = ((TextureImporter)AssetImporter.GetAtPath(path)).isReadable;
+                return;
+            }
+            _loaded.Remove(Path.GetFullPath(path));
+        }
 
         public static void Refresh()
         {

@@ -67,6 +67,10 @@ namespace UnityEngine
                 component.gameObject.components.Remove(component);
                 component.destroyed = true;
             }
+            else
+            {
+                obj.destroyed = true;
+            }
         }
     }
 
@@ -259,10 +263,15 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
     }
 
-    /// <summary>Holds its pixels row by row; PNG and JPEG go through StbImageSharp and StbImageWriteSharp.</summary>
+    /// <summary>
+    /// Holds its pixels row by row; PNG and JPEG go through StbImageSharp and StbImageWriteSharp. A
+    /// texture asset is readable only when its importer's Read/Write flag was on when it was imported.
+    /// </summary>
     public class Texture2D : Texture
     {
         private Color[] _pixels;
+
+        public bool isReadable { get; internal set; } = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -273,7 +282,7 @@ namespace UnityEngine
             _pixels = new Color[width * height];
         }
 
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
+        public Color[] GetPixels() => isReadable ? (Color[])_pixels.Clone() : throw new InvalidOperationException($"Texture '{name}' is not readable: its import settings have Read/Write off.");
 
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
 

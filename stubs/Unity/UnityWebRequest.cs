@@ -152,6 +152,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public void Dispose() { }
+        public void Dispose() => _content?.Dispose();
     }
 }
