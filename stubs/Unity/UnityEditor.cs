@@ -194,8 +194,7 @@ namespace UnityEditor
                 if (IsImage(key))
                 {
                     var texture = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(key) };
-                    texture.LoadImage(File.ReadAllBytes(key));
-                    texture.isReadable = ((TextureImporter)AssetImporter.GetAtPath(key)).isReadable;
+                    Import(texture, key);
                     asset = texture;
                 }
                 else
@@ -231,11 +230,17 @@ namespace UnityEditor
         {
             if (_loaded.TryGetValue(Path.GetFullPath(path), out var asset) && asset is Texture2D texture && File.Exists(path))
             {
-                texture.LoadImage(File.ReadAllBytes(path));
-                texture.isReadable = ((TextureImporter)AssetImporter.GetAtPath(path)).isReadable;
+                Import(texture, path);
                 return;
             }
             _loaded.Remove(Path.GetFullPath(path));
+        }
+
+        /// <summary>The texture's pixels from the file, and its Read/Write flag from the file's importer.</summary>
+        private static void Import(Texture2D texture, string path)
+        {
+            texture.LoadImage(File.ReadAllBytes(path));
+            texture.isReadable = ((TextureImporter)AssetImporter.GetAtPath(path)).isReadable;
         }
 
         public static void Refresh()
