@@ -329,17 +329,17 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     var texturePath = AssetDatabase.GetAssetPath(originalTexture);
                     // A built-in or in-memory texture has no file on disk to resize.
                     if (!File.Exists(texturePath)) return;
-                    var fullPath = Path.GetFullPath(AssetDatabase.GetAssetPath(originalTexture));
+                    var fullPath = Path.GetFullPath(texturePath);
                     // Dimensions come from decoding the source file on disk rather than from the
                     // imported texture, whose width and height may already be capped by the
                     // importer's max size.
                     var (originalTextureWidth, originalTextureHeight) = GetImageDimensions(fullPath);
 
-                    TextureImporter tMpoter = AssetImporter.GetAtPath(texturePath) as TextureImporter;
-                    if (tMpoter == null) return;
+                    TextureImporter textureImporter = AssetImporter.GetAtPath(texturePath) as TextureImporter;
+                    if (textureImporter == null) return;
 
                     // MaxSizeとtextureのサイズが異なる場合は解像度が向上している可能性を兼ねてリサイズ処理を行う
-                    bool isPositiveResize = tMpoter.maxTextureSize != originalTextureWidth || tMpoter.maxTextureSize != originalTextureHeight;
+                    bool isPositiveResize = textureImporter.maxTextureSize != originalTextureWidth || textureImporter.maxTextureSize != originalTextureHeight;
 
                     // Check if texture is NPOT
                     if (!(Mathf.IsPowerOfTwo(originalTexture.height) && Mathf.IsPowerOfTwo(originalTexture.width)) || isPositiveResize)
@@ -369,7 +369,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                             originalTextures[mat][propertyName] = originalTexture;
                         }
 
-                        Texture2D newTexture = TextureResizeCopy(originalTexture, resizedPath, tMpoter);
+                        Texture2D newTexture = TextureResizeCopy(originalTexture, resizedPath, textureImporter);
                         if (newTexture != null)
                         {
                             // Check if current texture is still the original
@@ -386,7 +386,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             }
         }
 
-        private static async Task ConvertFile(FileConversion fileConversion, FileType conversionType, string localZipPath)
+        private static async Task ConvertFile(FileConversion fileConversion, FileType conversionType, string localFilePath)
         {
             try
             {
@@ -398,7 +398,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 {
                     case FileType.HEO:
                         {
-                            ArchiveResultToZip.ArchiveFileParentFolderToZip(localZipPath, tempZipPath);
+                            ArchiveResultToZip.ArchiveFileParentFolderToZip(localFilePath, tempZipPath);
 
                             // Call the ConvertHEOAsync method
                             var heoResult = await fileConversion.ConvertHEOAsync(tempZipPath);
@@ -408,7 +408,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                             {
                                 // The returned archive is unpacked next to the exported file, into
                                 // its parent folder.
-                                await DownloadAndExtractZip(heoResult.Heo_Compress_Request.Zip, Directory.GetParent(localZipPath).ToString());
+                                await DownloadAndExtractZip(heoResult.Heo_Compress_Request.Zip, Directory.GetParent(localFilePath).ToString());
                             }
                             break;
                         }
@@ -520,9 +520,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             FileInfo[] files = dir.GetFiles();
             foreach (FileInfo file in files)
             {
-                string tempPath = Path.Combine(destinationDir, file.Name);
+                string targetPath = Path.Combine(destinationDir, file.Name);
                 // Existing files at the destination are overwritten.
-                file.CopyTo(tempPath, true);
+                file.CopyTo(targetPath, true);
             }
 
             // If copying subdirectories, copy them and their contents
@@ -530,8 +530,8 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             {
                 foreach (DirectoryInfo subdir in dirs)
                 {
-                    string tempPath = Path.Combine(destinationDir, subdir.Name);
-                    CopyDirectory(subdir.FullName, tempPath, copySubDirs);
+                    string targetPath = Path.Combine(destinationDir, subdir.Name);
+                    CopyDirectory(subdir.FullName, targetPath, copySubDirs);
                 }
             }
         }
