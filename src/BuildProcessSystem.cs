@@ -46,7 +46,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 // Every IJsonable is refreshed before any property is read, so the values
                 // collected below reflect the latest state. EditorOnly objects are not filtered
                 // here.
-                foreach (IJsonable jsonableBehaviour in components.Cast<IJsonable>())
+                foreach (IJsonable jsonableBehaviour in components)
                 {
                     jsonableBehaviour.SetLatestJsonableValue(isUpload);
                 }
@@ -81,15 +81,15 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 // Init handlers all run before any Begin handler, and both run before exports are
                 // prepared.
                 components = InterfaceFinder.FindObjectsWithInterface<IBuildProcessInitHandler>();
-                foreach (IBuildProcessInitHandler buildProcessBeginUpdate in components.Cast<IBuildProcessInitHandler>())
+                foreach (IBuildProcessInitHandler buildProcessInitHandler in components)
                 {
-                    buildProcessBeginUpdate.OnBuildProcessInit();
+                    buildProcessInitHandler.OnBuildProcessInit();
                 }
 
                 components = InterfaceFinder.FindObjectsWithInterface<IBuildProcessBeginHandler>();
-                foreach (IBuildProcessBeginHandler buildProcessBeginUpdate in components.Cast<IBuildProcessBeginHandler>())
+                foreach (IBuildProcessBeginHandler buildProcessBeginHandler in components)
                 {
-                    buildProcessBeginUpdate.OnBuildProcessBegin();
+                    buildProcessBeginHandler.OnBuildProcessBegin();
                 }
 
                 progress = 0.2f;
@@ -113,34 +113,34 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     }
                     else if (component.GetType() == typeof(HEOPlane))
                     {
-                        HEOPlane textPlane = component as HEOPlane;
-                        if (textPlane.plane.overrides != null)
+                        HEOPlane plane = component as HEOPlane;
+                        if (plane.plane.overrides != null)
                         {
-                            overrides.AddRange(textPlane.plane.overrides);
+                            overrides.AddRange(plane.plane.overrides);
                         }
                     }
                     else if (component.GetType() == typeof(HEOAudio))
                     {
-                        HEOAudio textPlane = component as HEOAudio;
-                        if (textPlane.Audio.overrides != null)
+                        HEOAudio audio = component as HEOAudio;
+                        if (audio.Audio.overrides != null)
                         {
-                            overrides.AddRange(textPlane.Audio.overrides);
+                            overrides.AddRange(audio.Audio.overrides);
                         }
                     }
                     else if (component.GetType() == typeof(HEOField))
                     {
-                        HEOField textPlane = component as HEOField;
-                        if (textPlane.field.overrides != null)
+                        HEOField field = component as HEOField;
+                        if (field.field.overrides != null)
                         {
-                            overrides.AddRange(textPlane.field.overrides);
+                            overrides.AddRange(field.field.overrides);
                         }
                     }
                     else if (component.GetType() == typeof(HEOActivity))
                     {
-                        HEOActivity textPlane = component as HEOActivity;
-                        if (textPlane.activity.overrides != null)
+                        HEOActivity activity = component as HEOActivity;
+                        if (activity.activity.overrides != null)
                         {
-                            overrides.AddRange(textPlane.activity.overrides);
+                            overrides.AddRange(activity.activity.overrides);
                         }
                     }
                 }
@@ -155,7 +155,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     }
                 }
 
-                foreach (IExportable exportable in components.Cast<IExportable>())
+                foreach (IExportable exportable in components)
                 {
                     exportable.SetFilePath(isUpload);
                 }
@@ -165,7 +165,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 // Runs on every HEOProperty in the scene, EditorOnly objects included.
                 UnityEngine.Object[] properties = UnityEngine.Object.FindObjectsOfType(typeof(HEOProperty));
-                foreach (HEOProperty property in properties.Cast<HEOProperty>())
+                foreach (HEOProperty property in properties)
                 {
                     property.SetProperty();
                 }
@@ -175,7 +175,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 components = InterfaceFinder.FindObjectsWithInterface<IHavingClickable>();
                 components.RemoveAll(n => n.gameObject.CompareTag("EditorOnly"));
-                foreach (IHavingClickable clickable in components.Cast<IHavingClickable>())
+                foreach (IHavingClickable clickable in components)
                 {
                     clickable.CollectClickables(isUpload);
                 }
@@ -185,7 +185,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 components = InterfaceFinder.FindObjectsWithInterface<IHavingNameplateList>();
                 components.RemoveAll(n => n.gameObject.CompareTag("EditorOnly"));
-                foreach (IHavingNameplateList nameplateList in components.Cast<IHavingNameplateList>())
+                foreach (IHavingNameplateList nameplateList in components)
                 {
                     nameplateList.SetLatestInfo(isUpload);
                 }
@@ -195,7 +195,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 components = InterfaceFinder.FindObjectsWithInterface<IHavingShowFlag>();
                 components.RemoveAll(n => n.gameObject.CompareTag("EditorOnly"));
-                foreach (IHavingShowFlag showFlag in components.Cast<IHavingShowFlag>())
+                foreach (IHavingShowFlag showFlag in components)
                 {
                     showFlag.CollectShowFlags();
                 }
@@ -208,7 +208,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 components = InterfaceFinder.FindObjectsWithInterface<ISpawn>();
                 components.RemoveAll(n => n.gameObject.CompareTag("EditorOnly"));
                 var spawns = new ArrayList();
-                foreach (ISpawn spawn in components.Cast<ISpawn>())
+                foreach (ISpawn spawn in components)
                 {
                     spawn.SetLatestInfo();
                     Type componentType = spawn.GetType();
@@ -252,7 +252,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     }
                 });
                 var items = new ArrayList();
-                foreach (IItem item in components.Cast<IItem>())
+                foreach (IItem item in components)
                 {
                     // Each item is refreshed before its marked properties are read.
                     item.SetLatestInfo(isUpload);
@@ -270,10 +270,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 // The collected items are copied into a new list, which replaces any "items" value
                 // from the IJsonable pass.
-                var cousinItems = new ArrayList();
-                var heojsons = items.Cast<object>().ToList();
-                cousinItems.AddRange(heojsons);
-                propertiesDic["items"] = cousinItems;
+                propertiesDic["items"] = new ArrayList(items);
 
                 progress = 0.9f;
                 EditorUtility.DisplayProgressBar("VketCloudSDK", TranslationDatabase.GetTranslation("BuildAndRun_Setup_SceneFile"), progress);
@@ -317,9 +314,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 // skipped.
                 components = InterfaceFinder.FindObjectsWithInterface<IBuildProcessEndHandler>();
                 components.RemoveAll(n => n.gameObject.CompareTag("EditorOnly"));
-                foreach (IBuildProcessEndHandler buildProcessBeginUpdate in components.Cast<IBuildProcessEndHandler>())
+                foreach (IBuildProcessEndHandler buildProcessEndHandler in components)
                 {
-                    buildProcessBeginUpdate.OnBuildProcessEnd();
+                    buildProcessEndHandler.OnBuildProcessEnd();
                 }
 
                 progress = 0.95f;
@@ -338,7 +335,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 // Fail handlers are found on every object, EditorOnly included.
                 List<UnityEngine.Component> components = InterfaceFinder.FindObjectsWithInterface<IBuildProcessFailHandler>();
-                foreach (IBuildProcessFailHandler buildProcessFailHandler in components.Cast<IBuildProcessFailHandler>())
+                foreach (IBuildProcessFailHandler buildProcessFailHandler in components)
                 {
                     buildProcessFailHandler.OnBuildProcessFail();
                 }
