@@ -556,16 +556,16 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         public static async Task UploadBuildResult()
         {
 
-            var code = EditorPrefs.GetString("VketCloudSDKUserToken");
-            if (string.IsNullOrEmpty(code))
+            var refreshToken = EditorPrefs.GetString("VketCloudSDKUserToken");
+            if (string.IsNullOrEmpty(refreshToken))
             {
                 LoginManager.ShowLoginBrowser();
                 return;
             }
             
-            IDToken = await GetRefreshToken(code);
+            IDToken = await GetIdToken(refreshToken);
             
-            Worlds worlds = new Worlds(VketCloudWorldIDUrl, code);
+            Worlds worlds = new Worlds(VketCloudWorldIDUrl, refreshToken);
             
             Worlds.ProvideHandle<Worlds> worldsResult = await worlds.ProvideWorlds(IDToken);
             _worlds = worldsResult.Result;
@@ -576,8 +576,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         
         public static async Task<Texture> GetthumbnailAsync(string path)
         {
-            string url = path;
-            if (string.IsNullOrEmpty(url))
+            if (string.IsNullOrEmpty(path))
             {
                 Texture2D placeholder = AssetDatabase.LoadAssetAtPath<Texture2D>(PathManager.GetUserIconPlaceholderPath);
                 return placeholder;
@@ -587,7 +586,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
             {
                 client.BaseAddress = new Uri("https://api.example.com/");
 
-                HttpResponseMessage response = await client.GetAsync(url);
+                HttpResponseMessage response = await client.GetAsync(path);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -603,10 +602,8 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
         }
 
-        private static async Task<string> GetRefreshToken(string code)
+        private static async Task<string> GetIdToken(string refreshToken)
         {
-            string refreshToken = code;
-
             AccessTokenProvider.Result resultAccessToken = await AssetUploader.GetAccessTokenAsync(AssetUploader.VketCloudBaseUrl, AssetUploader.VketAccountClientId, AssetUploader.VketAccountRedirect, refreshToken);
             if (resultAccessToken == null) throw new Exception(TranslationDatabase.GetTranslation("LoginFailException_Message"));
 
@@ -663,14 +660,14 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 // The zip is deleted however the upload ends.
                 try
                 {
-                    var code = EditorPrefs.GetString("VketCloudSDKUserToken");
-                    if (string.IsNullOrEmpty(code))
+                    var refreshToken = EditorPrefs.GetString("VketCloudSDKUserToken");
+                    if (string.IsNullOrEmpty(refreshToken))
                     {
                         LoginManager.ShowLoginBrowser();
                         return;
                     }
 
-                    IDToken = await GetRefreshToken(code);
+                    IDToken = await GetIdToken(refreshToken);
 
                     ZipUploader.Result resultUpload = await AssetUploader.UploadZipPackageAsync(AssetUploader.VketCloudUploaderUrl, IDToken, tempZipPath, worldname);
 
@@ -699,9 +696,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 preview.OnBuildingHidePreviewObject();
             }
             
-            ScenePreviewPreserver ScenePreviewPreserver = new ScenePreviewPreserver();
-            ScenePreviewPreserver.PreserveScenePreview();
-            ScenePreviewPreserver.DestroyScenePreview();
+            ScenePreviewPreserver scenePreviewPreserver = new ScenePreviewPreserver();
+            scenePreviewPreserver.PreserveScenePreview();
+            scenePreviewPreserver.DestroyScenePreview();
             
             progress = 0f;
 
@@ -801,7 +798,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                     preview.OnBuildShowPreviewObject();
                 }
 
-                ScenePreviewPreserver.CreateScenePreviewFromCache();
+                scenePreviewPreserver.CreateScenePreviewFromCache();
                 
                 PlayerPrefs.SetInt(_UPLOADING_FLAG, 0);
                 PlayerPrefs.Save();
@@ -923,11 +920,11 @@ namespace ALVERIX.VketCloudSDK.Pipeline
                 return null;
             }
 
-            long responceCode = await uploader.PutZipPackage(presignedUrlHandle.Result.PresignedUrl, localZipPath);
+            long responseCode = await uploader.PutZipPackage(presignedUrlHandle.Result.PresignedUrl, localZipPath);
 
-            if (responceCode != 200)
+            if (responseCode != 200)
             {
-                ErrorMessage($"Upload failed.\nResponce Code:{responceCode}");
+                ErrorMessage($"Upload failed.\nResponce Code:{responseCode}");
                 return null;
             }
 
