@@ -99,40 +99,40 @@ namespace ALVERIX.VketCloudSDK.Pipeline {
         public static List<ObjectOnAvatar> ToObjectList(this Dictionary<string, object>[] objects, ImportProcessSystemFileManager fm) {
             var dest = new List<ObjectOnAvatar>();
             foreach(var o in objects) {
-                var j = new ObjectOnAvatar();
-                if (o.ContainsKey("name")) j.name = (string)o["name"];
+                var data = new ObjectOnAvatar();
+                if (o.ContainsKey("name")) data.name = (string)o["name"];
                 // Enum.Parse is case-sensitive here, so the "type" string must match an ObjectType
                 // member exactly or an exception is thrown.
-                if(o.ContainsKey("type")) j.objecttype = (ObjectType)Enum.Parse(typeof(ObjectType), (string)o["type"]);
+                if(o.ContainsKey("type")) data.objecttype = (ObjectType)Enum.Parse(typeof(ObjectType), (string)o["type"]);
                 if(o.ContainsKey("pos")) {
                     // The "pos" and "rotate" values are cast to JArray, so they must come from the
                     // JSON deserializer as arrays; each element is converted to float before
                     // forming a Vector3.
                     JArray posArray = (JArray)o["pos"];
-                    var poss = posArray.ToArray().Select(x => (float)x).ToArray();
-                    j.posInEditor = poss.ToVector3();
+                    var position = posArray.ToArray().Select(x => (float)x).ToArray();
+                    data.posInEditor = position.ToVector3();
                 }
 
                 if (o.ContainsKey("rotate")) {
-                    JArray roArray = (JArray)o["rotate"];
-                    var rots = roArray.ToArray().Select(x => (float)x).ToArray();
-                    j.rotateInEditor = rots.ToVector3();
+                    JArray rotateArray = (JArray)o["rotate"];
+                    var rotation = rotateArray.ToArray().Select(x => (float)x).ToArray();
+                    data.rotateInEditor = rotation.ToVector3();
                 }
 
-                switch (j.objecttype) {
+                switch (data.objecttype) {
                     // Only heo and hep objects carry a file; other types keep no asset reference.
                     case ObjectType.heo: case ObjectType.hep:
                         string filename = o.ContainsKey("filename") ? (string)o["filename"] : null;
                         // A missing or empty filename leaves heoOrHep unset instead of asking the
                         // file manager for a blank path.
                         if (string.IsNullOrEmpty(filename)) break;
-                        j.heoOrHep = fm.AssetGetFile<TextAsset>((string)o["filename"]);
+                        data.heoOrHep = fm.AssetGetFile<TextAsset>(filename);
                         break;
 
                     default:
                         break;
                 }
-                dest.Add(j);
+                dest.Add(data);
             }
 
             return dest;
