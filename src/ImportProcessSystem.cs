@@ -272,9 +272,9 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         {
             
 
-            var contextString = File.ReadAllText(path);
+            var jsonText = File.ReadAllText(path);
 
-            var worldChunk = JsonConvert.DeserializeObject<WorldChunk>(contextString);
+            var worldChunk = JsonConvert.DeserializeObject<WorldChunk>(jsonText);
 
             
             var vketSetting = GetOrCreateVketSetting();

@@ -22,7 +22,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         private readonly string _srcPath;
         private readonly string _destPath;
 
-        public List<string> IgonreFileType = new List<string>()
+        public List<string> IgnoreFileType = new List<string>()
         {
             ".meta",
             ".bat",
@@ -91,7 +91,7 @@ namespace ALVERIX.VketCloudSDK.Pipeline
 
                 var extension = Path.GetExtension(file);
                 // Extensions are compared case-sensitively, so ".META" is still copied.
-                if (IgonreFileType.Contains(extension))
+                if (IgnoreFileType.Contains(extension))
                 {
                     continue;
                 }

@@ -41,13 +41,13 @@ namespace ALVERIX.VketCloudSDK.Pipeline
         /// The token argument is sent instead of the access token given to the constructor, and the
         /// URL is the server string plus a fixed suffix.
         /// </summary>
-        public async Task<ProvideHandle<Worlds>> ProvideWorlds(string Token)
+        public async Task<ProvideHandle<Worlds>> ProvideWorlds(string token)
         {
             var taskCompletionSource = new TaskCompletionSource<AsyncOperation>();
             // The request is built from the server string with a suffix appended directly, so the
             // server string must already end where that suffix belongs.
             using var request = UnityWebRequest.Get(_oauthServer + ".json");
-            request.SetRequestHeader("Authorization", "Bearer " + Token);
+            request.SetRequestHeader("Authorization", "Bearer " + token);
             request.SetRequestHeader("Content-Type", "application/json");
             // The completed callback resolves the awaited task; the code after the await runs only
             // after the request has finished.
